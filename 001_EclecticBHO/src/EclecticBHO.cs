@@ -160,6 +160,8 @@ namespace EclecticBHO
                     {
                         if (webBrowser.Document != null && ((HTMLDocument)webBrowser.Document).getElementById("comElement") != null)
                         {
+                            document = (HTMLDocument)webBrowser.Document;
+                            timer.Enabled = true;
                         }
                     }
                     else
@@ -174,6 +176,9 @@ namespace EclecticBHO
         bool inited = false;
         public BHO()
         {
+            timer = new Timer();
+            timer.Interval = 300;
+            timer.Tick += new EventHandler(timer_Tick);
         }       
         private void timer_Tick(object sender, System.EventArgs e)
         {
@@ -221,6 +226,8 @@ namespace EclecticBHO
                 }
             }
             catch (Exception wtf) { LogError(wtf, "err: timertick " + wtf.Message + "\r\n\r\n" + wtf.StackTrace); }
+            if (timer != null && ineclecticpage)
+                timer.Enabled = true;
         }
         string Idx = "";
         Hashtable hash = new Hashtable();
@@ -334,8 +341,7 @@ namespace EclecticBHO
                 string[] pagelist = System.IO.Directory.GetFiles(dataroot + "\\EclecticPages");
                 for (int tick = 0; tick < pagelist.Length; tick++)
                 {
-                    string[] split = pagelist[tick].Split('\\');
-                    string filename = split[split.Length - 1];
+                    string filename = System.IO.Path.GetFileName(pagelist[tick]);
                     availpages += "[" + filename.Replace(".txt", "") + "]";
                 }
 
@@ -455,6 +461,44 @@ namespace EclecticBHO
 #endregion
 
         #region IObjectWithSite Members
+        void IObjectWithSite.SetSite(object pUnkSite)
+        {
+            try
+            {
+                this.site = pUnkSite;
+                if (pUnkSite != null)
+                {
+                    webBrowser = SetSitewebBrowser = (SHDocVw.WebBrowser)pUnkSite;
+                    SetSitewebBrowser.DocumentComplete += new DWebBrowserEvents2_DocumentCompleteEventHandler(OnDocumentComplete);
+                    SetSitewebBrowser.NavigateComplete2 += new DWebBrowserEvents2_NavigateComplete2EventHandler(OnNavigateComplete2);
+                    SetSitewebBrowser.PropertyChange += new DWebBrowserEvents2_PropertyChangeEventHandler(SetSitewebBrowser_PropertyChange);
+                    inited = true;
+                }
+                else if (SetSitewebBrowser != null)
+                {
+                    SetSitewebBrowser.DocumentComplete -= new DWebBrowserEvents2_DocumentCompleteEventHandler(OnDocumentComplete);
+                    SetSitewebBrowser.NavigateComplete2 -= new DWebBrowserEvents2_NavigateComplete2EventHandler(OnNavigateComplete2);
+                    SetSitewebBrowser.PropertyChange -= new DWebBrowserEvents2_PropertyChangeEventHandler(SetSitewebBrowser_PropertyChange);
+                    Terminate();
+                }
+            }
+            catch (Exception wtf) { LogError(wtf, "Err: set site " + wtf.Message); }
+        }
+
+        private void OnNavigateComplete2(object pDisp, ref object URL)
+        {
+            if (pDisp == SetSitewebBrowser)
+                ineclecticpage = URL.ToString().ToLower().Contains("eclectic");
+        }
+
+        private void OnFrameDocumentComplete(object pDisp, ref object URL)
+        {
+            HTMLDocument hdocframe = (HTMLDocument)((SHDocVw.WebBrowser)pDisp).Document;
+            foreach (string tagname in new string[] { "object", "embed" })
+                foreach (IHTMLElement objelem in hdocframe.getElementsByTagName(tagname))
+                    MakeObjectsTransparent(objelem);
+        }
+
         void IObjectWithSite.GetSite(ref Guid riid, out object outSite)
         {
             try
