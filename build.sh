@@ -1,10 +1,14 @@
 #!/bin/sh
-# Installs what is missing, builds Eclectic and its stand-ins, then: "test" runs all tests.
+# Installs what is missing, builds Eclectic and its stand-ins and sets them up, then: "test" runs all tests.
 set -e
 cd "$(dirname "$0")"
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v xauth >/dev/null || ! command -v gcc >/dev/null; then
     apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth gcc
 fi
+# the stand-ins of Windows' shell32.dll and of the Framework's regasm.exe (see README)
+gcc -shared -fPIC -o /usr/local/lib/libshell32.so stubs/shell32/shell32.c && ldconfig
+dotnet build stubs/regasm
+cp stubs/regasm/bin/Debug/net48/regasm.exe /usr/lib/mono/4.5/regasm.exe
 dotnet build tests
 case "$1" in
 test)

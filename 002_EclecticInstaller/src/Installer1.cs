@@ -111,7 +111,7 @@ namespace EclecticInstaller
         public override void Commit(IDictionary savedState)
         {
             base.Commit(savedState);
-            string installPath = typeof(Installer1).Assembly.Location.Replace("\\EclecticInstaller.exe", "");
+            string installPath = Path.GetDirectoryName(typeof(Installer1).Assembly.Location);
 
             // Instalación en el MenuExtensions
             // http://support.microsoft.com/kb/234851/en-us
@@ -149,7 +149,7 @@ namespace EclecticInstaller
             }
 
             // procesar EclecticBHO.dll
-            string framework = RuntimeEnvironment.GetRuntimeDirectory() + "regasm.exe";
+            string framework = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
             string fileexe = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
             ShellExecute(IntPtr.Zero, "open", framework, "/codebase \"" + fileexe + "\"", "", ShowCommands.SW_HIDE);
 
@@ -176,7 +176,7 @@ namespace EclecticInstaller
             Registry.CurrentUser.DeleteSubKey("Software\\Microsoft\\Internet Explorer\\MenuExt\\Eclectic Copy", false);
             Registry.CurrentUser.DeleteSubKey("Software\\Microsoft\\Internet Explorer\\Extensions\\{2CF378A5-0F5D-4305-AAAA-A7BC992326A5}", false);
 
-            string framework = RuntimeEnvironment.GetRuntimeDirectory() + "regasm.exe";
+            string framework = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
             string fileexe = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
             ShellExecute(IntPtr.Zero, "open", framework, "/codebase \"" + fileexe + "\" -u", "", ShowCommands.SW_HIDE);
         }
