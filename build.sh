@@ -1,7 +1,9 @@
 #!/bin/sh
-# Installs what is missing, builds Eclectic and its stand-ins and sets them up, then: "test" runs all tests.
+# Installs what is missing, builds Eclectic and its stand-ins and sets them up, then: "test" runs all tests;
+# "start" installs Eclectic and opens the Eclectic page in the browser stand-in, which reads standard input.
 set -e
 cd "$(dirname "$0")"
+exec 3>&1 1>&2 # only the tests and the browser print to standard output
 if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v xauth >/dev/null || ! command -v gcc >/dev/null; then
     apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth gcc
 fi
@@ -14,6 +16,13 @@ case "$1" in
 test)
     # a HOME and a registry of the tests' own, so that the user's pages and keys are left alone
     home=$(mktemp -d)
-    xvfb-run -a dotnet test tests --no-build -e MONO_IOMAP=all -e HOME="$home" -e MONO_REGISTRY_PATH="$home/registry"
+    xvfb-run -a dotnet test tests --no-build -e MONO_IOMAP=all -e HOME="$home" -e MONO_REGISTRY_PATH="$home/registry" >&3
+    ;;
+start)
+    export MONO_IOMAP=all
+    install=$PWD/002_EclecticInstaller/bin/Debug/net48
+    mono "$install/iexplore.exe" # with no address, the browser makes IE's keys and ends
+    (cd "$install" && mono /usr/lib/mono/4.5/installutil.exe EclecticInstaller.exe) # it takes a path that starts with / for an option
+    xvfb-run -a mono "$install/iexplore.exe" "file:///$install/eclectic.htm" >&3
     ;;
 esac

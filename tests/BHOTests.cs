@@ -48,16 +48,16 @@ public class BHOTests
         return Field(browser, "comElement").value;
     }
 
-    static WebBrowser OpenEclecticPage()
+    static WebBrowser OpenEclecticPage(out BHO bho)
     {
         if (Directory.Exists(Pages)) Directory.Delete(Pages, true);
-        return Open("file:///" + Root + "/eclectic.htm", out _);
+        return Open("file:///" + Root + "/eclectic.htm", out bho);
     }
 
     [Fact]
     public void CommandsSaveInitAndDeletePages()
     {
-        WebBrowser browser = OpenEclecticPage();
+        WebBrowser browser = OpenEclecticPage(out _);
         Assert.Equal("savecallback", Send(browser, "save;Home;1", "home frames"));
         Assert.Equal("savecallback", Send(browser, "save;Work;2", "work frames"));
         Assert.Equal("initcallback", Send(browser, "init;Home;3"));
@@ -70,9 +70,20 @@ public class BHOTests
     }
 
     [Fact]
+    public void TheSiteIsHandedBackAndSetSiteNullDetaches()
+    {
+        WebBrowser browser = OpenEclecticPage(out BHO bho);
+        Guid iid = typeof(IObjectWithSite).GUID;
+        ((IObjectWithSite)bho).GetSite(ref iid, out object site);
+        Assert.Same(browser, site);
+        ((IObjectWithSite)bho).SetSite(null);
+        Assert.Equal("save;Home;1", Send(browser, "save;Home;1"));
+    }
+
+    [Fact]
     public void MistakenCommandsAreIgnoredOrRefused()
     {
-        WebBrowser browser = OpenEclecticPage();
+        WebBrowser browser = OpenEclecticPage(out _);
         Assert.Equal("save;Home", Send(browser, "save;Home", "frames"));
         Assert.Equal("open;Home;1", Send(browser, "open;Home;1"));
         Assert.Equal("save;Home;1", Send(browser, "save;Home;1", "frames"));

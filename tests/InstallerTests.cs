@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
 using EclecticInstaller;
@@ -48,6 +49,30 @@ public class InstallerTests
         Assert.Null(Value(Registry.CurrentUser, Button, "Script"));
         Assert.Null(Value(Registry.LocalMachine, BHOKey, "EclecticBHO"));
         Assert.Null(Value(Registry.ClassesRoot, CLSID, "CodeBase"));
+    }
+
+    [Fact]
+    public void TheBrowserLoadsTheInstalledBHOForTheEclecticPage()
+    {
+        Process browser = Process.Start(new ProcessStartInfo("mono")
+        {
+            Arguments = "iexplore.exe", // with no address it makes IE's keys, which the installer looks for
+            WorkingDirectory = Root,
+            UseShellExecute = false,
+        });
+        browser.WaitForExit();
+        Commit();
+        browser = Process.Start(new ProcessStartInfo("mono", "iexplore.exe \"file:///" + Root + "/eclectic.htm\"")
+        {
+            WorkingDirectory = Root,
+            UseShellExecute = false,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+        });
+        browser.StandardInput.WriteLine("comElement=save;Browsed;1");
+        browser.StandardInput.Close();
+        Assert.Contains("comElement=savecallback", browser.StandardOutput.ReadToEnd());
+        Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EclecticPages", "Browsed.txt")));
     }
 
     [Fact]
