@@ -4,9 +4,8 @@
 set -e
 cd "$(dirname "$0")"
 exec 3>&1 1>&2 # only the tests and the browser print to standard output
-if ! command -v mono >/dev/null || ! command -v xvfb-run >/dev/null || ! command -v xauth >/dev/null || ! command -v gcc >/dev/null; then
-    apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth gcc
-fi
+dpkg -s mono-complete xvfb xauth gcc >/dev/null 2>&1 ||
+    { apt-get update && DEBIAN_FRONTEND=noninteractive apt-get install -y mono-complete xvfb xauth gcc; }
 # the stand-ins of Windows' shell32.dll and of the Framework's regasm.exe (see README)
 gcc -shared -fPIC -o /usr/local/lib/libshell32.so stubs/shell32/shell32.c && ldconfig
 dotnet build stubs/regasm
