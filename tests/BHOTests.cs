@@ -23,10 +23,10 @@ public class BHOTests
             key.SetValue("", Root);
     }
 
-    static WebBrowser Open(string address, out BHO bho)
+    static WebBrowser Open(string address, out BHO bho, WebBrowser browser = null)
     {
         bho = new BHO();
-        WebBrowser browser = new WebBrowser();
+        browser = browser ?? new WebBrowser();
         ((IObjectWithSite)bho).SetSite(browser);
         object none = null;
         browser.Navigate(address, ref none, ref none, ref none, ref none);
@@ -106,9 +106,7 @@ public class BHOTests
         WebBrowser frame = null;
         WebBrowser browser = new WebBrowser();
         browser.DocumentComplete += (object pDisp, ref object URL) => frame = frame ?? (WebBrowser)pDisp;
-        ((IObjectWithSite)new BHO()).SetSite(browser);
-        object none = null;
-        browser.Navigate(Path.Combine(folder, "eclectic.htm"), ref none, ref none, ref none, ref none);
+        Open(Path.Combine(folder, "eclectic.htm"), out _, browser);
         Assert.Equal("Transparent", ((HTMLDocument)frame.Document).getElementById("movie").getAttribute("wmode"));
         Directory.Delete(folder, true);
     }
