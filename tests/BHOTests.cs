@@ -58,10 +58,12 @@ public class BHOTests
     public void CommandsSaveInitAndDeletePages()
     {
         WebBrowser browser = OpenEclecticPage(out _);
+        Field(browser, "comPageListElement").value = "[Home]"; // and comLastQsElement left empty
         Assert.Equal("savecallback", Send(browser, "save;Home;1", "home frames"));
         Assert.Equal("savecallback", Send(browser, "save;Work;2", "work frames"));
         Assert.Equal("initcallback", Send(browser, "init;Home;3"));
         Assert.Equal("home frames", Field(browser, "comDataElement").value);
+        Assert.Equal("", Field(browser, "comLastQsElement").value);
         Assert.Equal("[Home][Work]", Field(browser, "comPageListElement").value);
         Assert.Equal("deletecallback", Send(browser, "delete;Work;4"));
         Assert.False(File.Exists(Path.Combine(Pages, "Work.txt")));
@@ -102,12 +104,13 @@ public class BHOTests
     {
         string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
         File.WriteAllText(Path.Combine(folder, "eclectic.htm"), "<html><body><iframe src='frame.htm'></iframe></body></html>");
-        File.WriteAllText(Path.Combine(folder, "frame.htm"), "<html><body><object id='movie' data='movie.swf'></object></body></html>");
+        File.WriteAllText(Path.Combine(folder, "frame.htm"), "<html><body><object id='movie' data='movie.swf'><PARAM NAME=\"WMode\" VALUE=\"Window\"></object></body></html>");
         WebBrowser frame = null;
         WebBrowser browser = new WebBrowser();
         browser.DocumentComplete += (object pDisp, ref object URL) => frame = frame ?? (WebBrowser)pDisp;
         Open(Path.Combine(folder, "eclectic.htm"), out _, browser);
         Assert.Equal("Transparent", ((HTMLDocument)frame.Document).getElementById("movie").getAttribute("wmode"));
+        Assert.Matches("(?i)name=\"wmode\" value=\"Transparent\"", ((HTMLDocument)frame.Document).body.outerHTML);
         Directory.Delete(folder, true);
     }
 

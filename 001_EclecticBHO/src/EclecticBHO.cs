@@ -144,7 +144,7 @@ namespace EclecticBHO
             objelem.setAttribute("wmode", "Transparent", 1);
             if (objelem.outerHTML.Contains("PARAM NAME=\"WMode\""))
             {
-                objelem.outerHTML = objelem.outerHTML.Replace("PARAM NAME=\"WMode\" VALUE=\"Transparent\"",
+                objelem.outerHTML = System.Text.RegularExpressions.Regex.Replace(objelem.outerHTML, "PARAM NAME=\"WMode\" VALUE=\"[^\"]*\"",
                     "PARAM NAME=\"wmode\" VALUE=\"Transparent\"");
             }
         }
@@ -362,8 +362,8 @@ namespace EclecticBHO
                 string reader = System.IO.File.ReadAllText(dataroot + "\\EclecticPages\\" + pagename + ".txt");
                 LogDebug("loaded : " + EclecticRootURL + "\\" + pagename + ".txt\r\n\r\n" + reader);
 
-                string[] split1 = reader.Split(new string[1] { del }, StringSplitOptions.RemoveEmptyEntries);
-                for (int tick = 0; tick < split1.Length; tick += 2)
+                string[] split1 = reader.Split(new string[1] { del }, StringSplitOptions.None);
+                for (int tick = 0; tick + 1 < split1.Length; tick += 2)
                 {
                     if (!(string.IsNullOrEmpty(split1[tick]) || string.IsNullOrEmpty(split1[tick + 1])))
                     {

@@ -151,7 +151,10 @@ namespace EclecticInstaller
             // procesar EclecticBHO.dll
             string framework = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
             string fileexe = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
-            ShellExecute(IntPtr.Zero, "open", framework, "/codebase \"" + fileexe + "\"", "", ShowCommands.SW_HIDE);
+            Process regasm = Process.Start(new ProcessStartInfo(framework, "/codebase \"" + fileexe + "\"") { UseShellExecute = false, CreateNoWindow = true });
+            regasm.WaitForExit();
+            if (regasm.ExitCode != 0)
+                throw new Exception("regasm failed with exit code " + regasm.ExitCode);
 
             // sustituir la URL por el path de la maquina
             string hookTemplate = File.ReadAllText(installPath + "\\hook.htm");
@@ -178,7 +181,10 @@ namespace EclecticInstaller
 
             string framework = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
             string fileexe = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
-            ShellExecute(IntPtr.Zero, "open", framework, "/codebase \"" + fileexe + "\" -u", "", ShowCommands.SW_HIDE);
+            Process regasm = Process.Start(new ProcessStartInfo(framework, "/codebase \"" + fileexe + "\" -u") { UseShellExecute = false, CreateNoWindow = true });
+            regasm.WaitForExit();
+            if (regasm.ExitCode != 0)
+                throw new Exception("regasm failed with exit code " + regasm.ExitCode);
         }
 
         public static void ShowFileProperties(string Filename)

@@ -37,7 +37,7 @@ namespace mshtml
 
     public class HTMLDocument : DispHTMLDocument
     {
-        internal readonly HtmlDocument page = new HtmlDocument { OptionUseIdAttribute = true };
+        internal readonly HtmlDocument page = new HtmlDocument { OptionUseIdAttribute = true, OptionOutputOriginalCase = true }; // outerHTML keeps PARAM NAME="WMode", as IE's does
         public IHTMLElement body => HTMLElement.Of(page.DocumentNode.SelectSingleNode("//body"));
         public IHTMLElement getElementById(string v) => HTMLElement.Of(page.GetElementbyId(v));
         public IHTMLElementCollection getElementsByTagName(string v) => new HTMLElementCollection(page.DocumentNode.Descendants(v));
