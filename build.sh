@@ -19,7 +19,7 @@ test)
     ;;
 start)
     export MONO_IOMAP=all
-    install=$PWD/002_EclecticInstaller/bin/Debug/net48
+    install=$PWD/EclecticInstaller/bin/Debug/net48
     mono "$install/iexplore.exe" # with no address, the browser makes IE's keys and ends
     (cd "$install" && mono /usr/lib/mono/4.5/installutil.exe EclecticInstaller.exe) # it takes a path that starts with / for an option
     xvfb-run -a mono "$install/iexplore.exe" "file:///$install/eclectic.htm" >&3
