@@ -61,20 +61,20 @@ namespace EclecticBHO
         private string getIdFromFrameSource(string frmsrc)
         {
             frmsrc = frmsrc.ToLower();
-            string strToeturn = "";
-            foreach (char sksk in frmsrc.ToCharArray())
+            string strToReturn = "";
+            foreach (char letter in frmsrc.ToCharArray())
             {
-                if (sksk >= 'a' && sksk <= 'z') strToeturn += sksk;
+                if (letter >= 'a' && letter <= 'z') strToReturn += letter;
             }
-            return strToeturn;
+            return strToReturn;
         }
-        string del = "\r\n\r\n\r\n";
+        string delimiter = "\r\n\r\n\r\n";
         private void MakeObjectsTransparent(IHTMLElement objelem)
         {
-            object toget = objelem.getAttribute("wmode", 1);// whether object is transparent or not
-            if (toget != null)
+            object wmode = objelem.getAttribute("wmode", 1);// whether object is transparent or not
+            if (wmode != null)
             {
-                if (toget.ToString().ToLower() != "transparent")
+                if (wmode.ToString().ToLower() != "transparent")
                 {
                     HandleHeavyObject(objelem);
                     return;
@@ -98,8 +98,7 @@ namespace EclecticBHO
             {
                 string oldvisibility = objelem.style.visibility;
                 objelem.style.visibility = "hidden";
-                IHTMLElement ieCC = ((DispHTMLDocument)hdocframe).body;
-                ieCC.insertAdjacentHTML("beforeEnd",
+                hdocframe.body.insertAdjacentHTML("beforeEnd",
                     "<div id='" + objelem.id + "_EclecticCoverUp' alt='Click to view content' " +
                     "style='cursor:hand;background-color:#ffffff;position:absolute  " +
                     ";top:" + (rctObj.top) +
@@ -113,7 +112,7 @@ namespace EclecticBHO
                     "</div>");
             }
         }
-        private Point RecourseGetElementPosition(IHTMLElement objelem)
+        private Point RecurseGetElementPosition(IHTMLElement objelem)
         {
             int itop = objelem.offsetTop;
             int ileft = objelem.offsetLeft;
@@ -123,19 +122,19 @@ namespace EclecticBHO
             }
             else
             {
-                Point psuP = RecourseGetElementPosition(objelem.parentElement);
-                psuP.X += ileft;
-                psuP.Y += itop;
-                return psuP;
+                Point parentPosition = RecurseGetElementPosition(objelem.parentElement);
+                parentPosition.X += ileft;
+                parentPosition.Y += itop;
+                return parentPosition;
             }
 
         }
 
-        private void recourseModifyElements(IHTMLElement parentobjelem)
+        private void recurseModifyElements(IHTMLElement parentobjelem)
         {
             foreach (IHTMLElement tag in (IHTMLElementCollection)parentobjelem.children)
             {
-                recourseModifyElements(tag);
+                recurseModifyElements(tag);
             }
             
         }
@@ -214,7 +213,7 @@ namespace EclecticBHO
                         if (comElement != null && lastComValue != comElement.value)
                         {
                             lastComValue = comElement.value;
-                            PrccessIncoming(lastComValue);
+                            ProcessIncoming(lastComValue);
                             LogDebug(lastComValue+"\r\n\r\n"+comDataElement.value);
                         }
                     }
@@ -229,9 +228,9 @@ namespace EclecticBHO
             if (timer != null && ineclecticpage)
                 timer.Enabled = true;
         }
-        string Idx = "";
+        string lastId = "";
         Hashtable hash = new Hashtable();
-        private void PrccessIncoming(string msg)
+        private void ProcessIncoming(string msg)
         {
             try
             {
@@ -244,11 +243,11 @@ namespace EclecticBHO
                 string pagename = split[1];if (pagename == "") pagename = "Default";
                 pagename = System.Web.HttpUtility.UrlDecode(pagename);
                 string Idtouse = split[2];
-                if (Idx == Idtouse)
+                if (lastId == Idtouse)
                 {
                     return;//duplicate message 
                 }
-                if (Idtouse != "-1") Idx = Idtouse;
+                if (Idtouse != "-1") lastId = Idtouse;
                 switch( command)
                 {
                     case "delete":
@@ -263,7 +262,7 @@ namespace EclecticBHO
                             hash.Remove(pagename + "_pagelist");
 
                         lastComValue = "deletecallback";
-                        Idx = "";
+                        lastId = "";
                         comElement.value = "deletecallback";
                         comDataElement.value = "deletecallback";
                         comLastQsElement.value = "deletecallback";
@@ -276,7 +275,7 @@ namespace EclecticBHO
                         hash[pagename + "_lastqs"] = comLastQsElement.value;
                         hash[pagename + "_pagelist"] = comPageListElement.value;
                         lastComValue = "savecallback";
-                        Idx = "";
+                        lastId = "";
                         comElement.value = "savecallback";
                         comDataElement.value = "savecallback";
                         comLastQsElement.value = "savecallback";
@@ -299,7 +298,7 @@ namespace EclecticBHO
                         else
                             comPageListElement.value = "";
                         lastComValue = "initcallback";
-                        Idx = "";
+                        lastId = "";
                         comElement.value = "initcallback";
                         break;
                 }
@@ -359,10 +358,10 @@ namespace EclecticBHO
                     else
                         return;
                 }
-                string reader = System.IO.File.ReadAllText(dataroot + "\\EclecticPages\\" + pagename + ".txt");
-                LogDebug("loaded : " + EclecticRootURL + "\\" + pagename + ".txt\r\n\r\n" + reader);
+                string contents = System.IO.File.ReadAllText(dataroot + "\\EclecticPages\\" + pagename + ".txt");
+                LogDebug("loaded : " + EclecticRootURL + "\\" + pagename + ".txt\r\n\r\n" + contents);
 
-                string[] split1 = reader.Split(new string[1] { del }, StringSplitOptions.None);
+                string[] split1 = contents.Split(new string[1] { delimiter }, StringSplitOptions.None);
                 for (int tick = 0; tick + 1 < split1.Length; tick += 2)
                 {
                     if (!(string.IsNullOrEmpty(split1[tick]) || string.IsNullOrEmpty(split1[tick + 1])))
@@ -393,9 +392,9 @@ namespace EclecticBHO
                 hash.Keys.CopyTo(keyz, 0);
                 for (int tick = 0; tick < keyz.Length; tick++)
                 {
-                    if (keyz[tick] != null && hash[keyz[tick]] != null && keyz[tick].ToString().StartsWith(pagename))
+                    if (keyz[tick] != null && hash[keyz[tick]] != null && keyz[tick].StartsWith(pagename))
                     {
-                        towrite = towrite + keyz[tick].ToString() + del + hash[keyz[tick]].ToString() + del;
+                        towrite = towrite + keyz[tick] + delimiter + hash[keyz[tick]].ToString() + delimiter;
                     }
                 }
                 LogDebug("saving: " + dataroot + "\\" + pagename + ".txt\r\n\r\n" + towrite);
