@@ -129,8 +129,8 @@ namespace EclecticInstaller
             }
 
             // instalación de la dirección
-            RegistryKey napushNode = Registry.LocalMachine.CreateSubKey("Software\\Eclectic\\BaseURL");
-            napushNode.SetValue("", installPath);
+            RegistryKey baseUrlNode = Registry.LocalMachine.CreateSubKey("Software\\Eclectic\\BaseURL");
+            baseUrlNode.SetValue("", installPath);
 
             // Instalación explícita para el botón
             // solo si estamos en la instalación del usuario activo.
@@ -149,9 +149,9 @@ namespace EclecticInstaller
             }
 
             // procesar EclecticBHO.dll
-            string framework = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
-            string fileexe = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
-            Process regasm = Process.Start(new ProcessStartInfo(framework, "/codebase \"" + fileexe + "\"") { UseShellExecute = false, CreateNoWindow = true });
+            string regasmPath = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
+            string bhoPath = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
+            Process regasm = Process.Start(new ProcessStartInfo(regasmPath, "/codebase \"" + bhoPath + "\"") { UseShellExecute = false, CreateNoWindow = true });
             regasm.WaitForExit();
             if (regasm.ExitCode != 0)
                 throw new Exception("regasm failed with exit code " + regasm.ExitCode);
@@ -179,9 +179,9 @@ namespace EclecticInstaller
             Registry.CurrentUser.DeleteSubKey("Software\\Microsoft\\Internet Explorer\\MenuExt\\Eclectic Copy", false);
             Registry.CurrentUser.DeleteSubKey("Software\\Microsoft\\Internet Explorer\\Extensions\\{2CF378A5-0F5D-4305-AAAA-A7BC992326A5}", false);
 
-            string framework = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
-            string fileexe = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
-            Process regasm = Process.Start(new ProcessStartInfo(framework, "/codebase \"" + fileexe + "\" -u") { UseShellExecute = false, CreateNoWindow = true });
+            string regasmPath = Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "regasm.exe");
+            string bhoPath = typeof(Installer1).Assembly.Location.Replace("EclecticInstaller.exe", "EclecticBHO.dll");
+            Process regasm = Process.Start(new ProcessStartInfo(regasmPath, "/codebase \"" + bhoPath + "\" -u") { UseShellExecute = false, CreateNoWindow = true });
             regasm.WaitForExit();
             if (regasm.ExitCode != 0)
                 throw new Exception("regasm failed with exit code " + regasm.ExitCode);
